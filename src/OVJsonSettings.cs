@@ -76,7 +76,9 @@ public abstract class JsonSettingsStorage<T>  where T : class, new()
                         if (doc.RootElement.TryGetProperty(VersionId, out JsonElement versionElem)) {
                             // A missing or non-integer version leaves readFileVersion unchanged
                             // rather than resetting it to zero.
-                            versionElem.TryGetInt32(out readFileVersion);
+                            if (versionElem.ValueKind == JsonValueKind.Number && versionElem.TryGetInt32(out int version)) {
+                                readFileVersion = version;
+                            }
                         }
                         // Read<MayBeOtherT> can load the file as another type; only the Data
                         // getter stores the result in the data field.
@@ -144,8 +146,9 @@ public class LocalJsonSettingsStorage<T> : JsonSettingsStorage<T> where T : clas
     public LocalJsonSettingsStorage(string path)
     {
         Path = path;
-        // Creates the settings folder up front, so writing never fails on a missing directory.
-        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
+        // Creates the settings folder up front, so writing never fails on a missing directory; a bare
+        // file name lies in the current folder.
+        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(path))!);
     }
 
     public LocalJsonSettingsStorage(Environment.SpecialFolder specFolder, string? subFolder = null, string filename = "config.json") : this(CreatePath(specFolder, subFolder, filename)) { }
