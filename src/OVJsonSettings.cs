@@ -20,7 +20,7 @@ public abstract class JsonSettingsStorage<T>  where T : class, new()
     public JsonSettingsStorage()
     {
         // Every instance subscribes to process exit and saves then, so each storage object saves
-        // its data at exit.
+        // its data at exit, until it is replaced as the shared User or AllUsers instance.
         AppDomain.CurrentDomain.ProcessExit += OnProcessExit;
         serializerOptions = CreateJsonSerializerOptions();
     }
@@ -112,7 +112,7 @@ public abstract class JsonSettingsStorage<T>  where T : class, new()
                 using (Stream? stream = CreateOutputStream()) {
                     if (stream != null) {
                         JsonSerializer.Serialize(stream, data, serializerOptions);
-                        Modified = true;
+                        Modified = false;
                         result = true;
                     }
                 }
@@ -136,12 +136,23 @@ public class LocalJsonSettingsStorage<T> : JsonSettingsStorage<T> where T : clas
     
     private static         LocalJsonSettingsStorage<T>? instanceUser;
     /// <summary>
-    /// Created lazily on first access; assigning replaces the shared instance.
+    /// Created lazily on first access; assigning replaces the shared instance, and the replaced one
+    /// no longer saves at exit.
     /// </summary>
-    public  static         LocalJsonSettingsStorage<T>  User { get => instanceUser ??= new (allUsers: false); set => instanceUser = value; }
+    public  static         LocalJsonSettingsStorage<T>  User { get => instanceUser ??= new (allUsers: false); set => instanceUser = Replace(instanceUser, value); }
     
     private static         LocalJsonSettingsStorage<T>? instanceAllUsers;
-    public  static         LocalJsonSettingsStorage<T>  AllUsers { get => instanceAllUsers ??= new (allUsers: true); set => instanceAllUsers = value; }
+    public  static         LocalJsonSettingsStorage<T>  AllUsers { get => instanceAllUsers ??= new (allUsers: true); set => instanceAllUsers = Replace(instanceAllUsers, value); }
+
+    private static LocalJsonSettingsStorage<T> Replace(LocalJsonSettingsStorage<T>? old, LocalJsonSettingsStorage<T> value)
+    {
+        // The process exit event would keep the replaced instance alive and let it overwrite the
+        // same file with its stale data after the new one has saved.
+        if (old != null && old != value) {
+            AppDomain.CurrentDomain.ProcessExit -= old.OnProcessExit;
+        }
+        return value;
+    }
     
     public LocalJsonSettingsStorage(string path)
     {
